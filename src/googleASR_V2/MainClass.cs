@@ -27,7 +27,7 @@ namespace googleASR
                     System.Console.WriteLine(s);
                 }
 
-                System.Console.WriteLine("Usage: thisapp + input_flac_file + languageid");
+                System.Console.WriteLine("Usage: thisapp + input_flac_file + languageid + initial + duration + cluster + number + digit");
             }
         }
     }
