@@ -3,7 +3,6 @@
 // http_proxy=http://127.0.0.1:8088, so its request arrives here with the full google URL.
 // It recognizes for real: sox turns the posted FLAC into a WAV and pocketsphinx (en-us) listens to it.
 using System;
-using System.Linq;
 
 namespace SpeechApi
 {
@@ -45,21 +44,28 @@ namespace SpeechApi
                     return 500;
 
                 // Each heard word comes as "word start end probability"; <s>, </s>, <sil> and [fillers] are left out.
-                string[][] words = heard.Split('\n').Select(line => line.Trim().Split(' '))
-                    .Where(w => w.Length == 4 && double.TryParse(w[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))
-                    .Where(w => !w[0].StartsWith("<") && !w[0].StartsWith("[")).ToArray();
+                System.Collections.Generic.List<string> words = new System.Collections.Generic.List<string>();
+                double sum = 0, probability;
+                foreach (string line in heard.Split('\n'))
+                {
+                    string[] w = line.Trim().Split(' ');
+                    if (w.Length == 4 && !w[0].StartsWith("<") && !w[0].StartsWith("[")
+                        && double.TryParse(w[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out probability))
+                    {
+                        words.Add(w[0].Split('(')[0]);
+                        sum += probability;
+                    }
+                }
 
                 string id = System.Guid.NewGuid().ToString() + "-1";
-                if (words.Length == 0)
+                if (words.Count == 0)
                 {
                     answer = "{\"status\":5,\"id\":\"" + id + "\",\"hypotheses\":[]}";
                 }
                 else
                 {
-                    string utterance = String.Join(" ", words.Select(w => w[0].Split('(')[0]));
-                    double confidence = Math.Round(words.Average(w => double.Parse(w[3], System.Globalization.CultureInfo.InvariantCulture)), 2);
-                    answer = "{\"status\":0,\"id\":\"" + id + "\",\"hypotheses\":[{\"utterance\":\"" + utterance + "\",\"confidence\":"
-                        + confidence.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}]}";
+                    answer = "{\"status\":0,\"id\":\"" + id + "\",\"hypotheses\":[{\"utterance\":\"" + String.Join(" ", words) + "\",\"confidence\":"
+                        + Math.Round(sum / words.Count, 2).ToString(System.Globalization.CultureInfo.InvariantCulture) + "}]}";
                 }
                 return 200;
             }
