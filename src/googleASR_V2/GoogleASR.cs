@@ -66,14 +66,14 @@ namespace googleASR
                 ((System.Net.HttpWebRequest)myReq).UserAgent = "Mozilla/5.0 (compatible; MSIE 5.01; Windows NT 5.0)";
                 myReq.ContentType = "audio/x-flac;rate=16000";
 
-                System.IO.Stream oStrm = myReq.GetRequestStream();
-
-                Byte[] byteArr = System.IO.File.ReadAllBytes(flacFilename);
-                oStrm.Write(byteArr, 0, byteArr.Length);
-                oStrm.Close();
-
                 try
                 {
+                    System.IO.Stream oStrm = myReq.GetRequestStream();
+
+                    Byte[] byteArr = System.IO.File.ReadAllBytes(flacFilename);
+                    oStrm.Write(byteArr, 0, byteArr.Length);
+                    oStrm.Close();
+
                     System.Net.WebResponse rsp = myReq.GetResponse();
                     System.Console.WriteLine(((System.Net.HttpWebResponse)rsp).StatusDescription);
 
@@ -102,6 +102,8 @@ namespace googleASR
                 #region Web Exception
                 catch (System.Net.WebException webEx)
                 {
+                    FinalResult = webEx.Message + "\t" + flacFilename + "\r\n";
+
                     switch (webEx.Status)
                     {
                         case WebExceptionStatus.ConnectFailure:

@@ -101,10 +101,13 @@ namespace googleASR
         [Fact]
         public void RequestLoopRetriesOnlyOnServerError()
         {
-            Assert.Equal((9, null), Ask((500, "")));
+            Assert.Equal((9, "The remote server returned an error: (500) Internal Server Error.\ta.flac\r\n"), Ask((500, "")));
             Assert.Equal((2, "hello world"), Ask((500, ""), (200, Answer)));
-            Assert.Equal((1, null), Ask((400, "")));
+            Assert.Equal((1, "The remote server returned an error: (400) Bad Request.\ta.flac\r\n"), Ask((400, "")));
             Assert.Equal((1, "a.wav\tno json\r\n"), Ask((200, "no json")));
+
+            new Speech((200, Answer)).Dispose();
+            Assert.EndsWith("\ta.flac\r\n", new GoogleASR("a.flac", "en-US", "1", "1", "c1", "1", "1").FinalResult);
         }
 
         (int, string) Ask(params (int, string)[] answers)
