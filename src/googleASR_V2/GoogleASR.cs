@@ -27,11 +27,9 @@ namespace googleASR
             string result = "";
             try
             {
-                string rtn = input;
-
-                if (rtn.Contains("hypotheses"))
+                if (input.Contains("hypotheses"))
                 {
-                    string hypo = rtn.Substring(rtn.IndexOf("hypotheses"));
+                    string hypo = input.Substring(input.IndexOf("hypotheses"));
                     int start_idx = hypo.IndexOf("utterance");
                     int end_idx = hypo.IndexOf("confidence");
 
